@@ -219,12 +219,13 @@ sealed class PrivatePlay : Form {
     static void Check(string file, string pin) { using (FileStream stream = File.OpenRead(PathAt(file))) if (Hash(stream) != pin) throw new IOException("File mismatch: " + file); }
     /// <summary>
     /// True only when a process with that name runs from this install's executable; processes whose
-    /// module raises InvalidOperationException are skipped.
+    /// module raises InvalidOperationException, or Win32Exception as when access is denied, are skipped.
     /// </summary>
     static bool Active(string name) {
         foreach (Process process in Process.GetProcessesByName(name)) {
             using (process) try { if (string.Equals(process.MainModule.FileName, PathAt(name + ".exe"), StringComparison.OrdinalIgnoreCase)) return true; }
                 catch (InvalidOperationException) { }
+                catch (Win32Exception) { }
         }
         return false;
     }
