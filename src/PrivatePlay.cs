@@ -337,10 +337,10 @@ sealed class PrivatePlay : Form {
         string versionPath = PathAt(".rpatchur-state/version.json"), gamePath = PathAt("Ragexe.exe");
         using (FileStream version = File.OpenRead(versionPath))
         using (FileStream game = File.OpenRead(gamePath)) {
-            Dictionary<string, object> version_json = ReadReport(versionPath);
+            Dictionary<string, object> versionJson = ReadReport(versionPath);
             object verifiedVersion, latest;
             if (!update.TryGetValue("last_patch_index", out verifiedVersion) || !(verifiedVersion is int) ||
-                version_json == null || !version_json.TryGetValue("last_patch_index", out latest) || !Equals(verifiedVersion, latest))
+                versionJson == null || !versionJson.TryGetValue("last_patch_index", out latest) || !Equals(verifiedVersion, latest))
                 throw new IOException("The installed patch version changed after verification.");
             if (Hash(game) != Game) throw new IOException("File mismatch: Ragexe.exe");
             object verified;
