@@ -124,7 +124,7 @@ sealed class PrivatePlay : Form {
                 // The setup tool's hash is checked right before it starts; disposing the process
                 // only releases the handle and does not wait.
                 Check("MineNo Display Setup.exe", "766779ba25f83668624099d9041fa239af6096ffa4ec8e6eef8aa1962a8fe713");
-                using (Process process = Process.Start(new ProcessStartInfo(PathAt("MineNo Display Setup.exe")) { WorkingDirectory = Root, UseShellExecute = false })) { }
+                using (Process.Start(new ProcessStartInfo(PathAt("MineNo Display Setup.exe")) { WorkingDirectory = Root, UseShellExecute = false })) { }
             } else if (command == "exit") {
                 if (!busy) Close();
             } else {
@@ -153,7 +153,7 @@ sealed class PrivatePlay : Form {
         Dictionary<string, object> parameters = rawParameters as Dictionary<string, object>;
         if (parameters == null || parameters.Count != 1 || !parameters.TryGetValue("url", out url)) return;
         if (Equals(url, "https://news.example/news") || Equals(url, "https://discord.gg/EXAMPLE")) {
-            using (Process link = Process.Start(new ProcessStartInfo((string)url) { UseShellExecute = true })) { }
+            using (Process.Start(new ProcessStartInfo((string)url) { UseShellExecute = true })) { }
         }
     }
 
