@@ -471,7 +471,7 @@ sealed class PrivatePlay : Form {
         if (countRunning) return;
         countRunning = true;
         string count;
-        try { count = await Task.Run<string>(() => ReadCount()); }
+        try { count = await Task.Run(() => ReadCount()); }
         catch { count = "Players online: unavailable"; }
         countRunning = false;
         Send("launcherCountText", count);
